@@ -91,22 +91,67 @@ namespace PdbSyncAPI
 			progressManager.Marshaller.Report(taskProgress);
 		}
 
-		public static string PersistRootPath
-		{
-			get { throw new NotImplementedException(); }
-		}
+		/// <summary>
+		/// The folder where downloaded published data is kept.
+		/// </summary>
+		public static readonly string PersistRootPath = Path.Combine(Path.GetTempPath(), "PdbSyncAPI");
 
+		/// <summary>
+		/// Downloads the published data of one table and region, publishBlockSize bytes at a time,
+		/// into a file under PersistRootPath and returns its path. The signature is null, and no file
+		/// is written, when the table and region have no published data.
+		/// </summary>
 		public static string RetrieveImportFile(IPdbSyncRemotable syncMaster, DateTime publishTime, int publishBlockSize, IPdbSchema schema,
 			PdbDataContext.TABLE_ID tableID, string regionGUID, out string signature, Action<int> reportProgress,
 			IProgressManager progressManager, TaskProgress taskProgress)
 		{
-			throw new NotImplementedException();
+			signature = syncMaster.ReadPublishedSignature(publishTime, tableID, regionGUID);
+			if(signature == null)
+				return null;
+
+			Directory.CreateDirectory(PersistRootPath);
+			string filePath = Path.Combine(PersistRootPath, tableID + "." + regionGUID + ".dat");
+			using(FileStream file = File.Create(filePath))
+			{
+				ReadInBlocks((offset, count) => syncMaster.ReadPublishedData(publishTime, tableID, regionGUID, offset, count),
+					publishBlockSize, file, reportProgress, progressManager.CancelToken);
+			}
+			return filePath;
 		}
 
+		/// <summary>
+		/// Saves in the local database the region's latest master package as of the publication, so
+		/// that the next synchronization starts from it.
+		/// </summary>
 		public static void ImportPublishedRegionPackages(IPdbSyncRemotable syncMaster, DateTime publishTime, int publishBlockSize,
 			string regionGUID, IPdbSync syncLocal, IProgressManager progressManager, TaskProgress taskProgress)
 		{
-			throw new NotImplementedException();
+			Guid packageID = syncMaster.GetLatestRegionPackageID(publishTime, regionGUID);
+			if(packageID == Guid.Empty)
+				return;
+
+			using(MemoryStream data = new MemoryStream())
+			{
+				ReadInBlocks((offset, count) => syncMaster.ReadPackageData2Async(packageID, (int)offset, count).GetAwaiter().GetResult(),
+					publishBlockSize, data, count => { }, progressManager.CancelToken);
+				syncLocal.SavePackage(syncMaster.ReadPackageSignature(packageID), data.ToArray());
+			}
+		}
+
+		/// <summary>
+		/// Reads blocks at increasing offsets into output until a block comes back short.
+		/// </summary>
+		private static void ReadInBlocks(Func<long, int, byte[]> readBlock, int blockSize, Stream output,
+			Action<int> reportProgress, CancellationToken cancelToken)
+		{
+			byte[] block;
+			do
+			{
+				cancelToken.ThrowIfCancellationRequested();
+				block = readBlock(output.Position, blockSize);
+				output.Write(block, 0, block.Length);
+				reportProgress(block.Length);
+			} while(block.Length == blockSize);
 		}
 	}
 }

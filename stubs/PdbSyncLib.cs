@@ -160,12 +160,11 @@ namespace PdbSyncLib
 		[XmlAttribute] public string Value;
 	}
 
-	public class Package
+	/// <summary>
+	/// Data kept as text, so that a person can write it by hand.
+	/// </summary>
+	public class TextData
 	{
-		[XmlAttribute] public Guid ID;
-		[XmlAttribute] public string Region;
-		[XmlAttribute] public long ApplyOrder;
-		[XmlAttribute] public DateTime SignatureTime;
 		[XmlText] public string Data;
 
 		internal byte[] Bytes
@@ -174,12 +173,22 @@ namespace PdbSyncLib
 		}
 	}
 
-	public class TableData
+	public class Package : TextData
+	{
+		[XmlAttribute] public Guid ID;
+		[XmlAttribute] public string Region;
+		[XmlAttribute] public long ApplyOrder;
+		[XmlAttribute] public DateTime SignatureTime;
+	}
+
+	/// <summary>
+	/// A table's data for one region as of a publication.
+	/// </summary>
+	public class TableData : TextData
 	{
 		[XmlAttribute] public PdbDataContext.TABLE_ID Table;
 		[XmlAttribute] public string Region;
 		[XmlAttribute] public DateTime Published;
-		[XmlText] public string Data;
 	}
 
 	public class SyncReport
@@ -571,63 +580,104 @@ namespace PdbSyncLib
 
 		#region published databases
 
+		private void SetSetting(string name, string value)
+		{
+			Settings.RemoveAll(s => s.Name == name);
+			Settings.Add(new Setting() { Name = name, Value = value });
+		}
+
 		public void GetDatabaseInfo2(out Guid databaseID, out Guid dataSetID, out string publicKey, out string parentKey,
 			out string subject, out string label, out string comment, out string scriptDB)
 		{
-			throw new NotImplementedException();
+			databaseID = DatabaseID;
+			dataSetID = DataSetID;
+			publicKey = PublicKey;
+			parentKey = GetSetting("Parent Key");
+			subject = GetSetting("Subject");
+			label = GetSetting("Label");
+			comment = GetSetting("Comment");
+			scriptDB = GetSetting("Script DB");
 		}
 
-		public string[] GetPublishedRegionList(DateTime publishTime)
-		{
-			throw new NotImplementedException();
-		}
-
-		public Region[] GetAllowedRetrievalRegions()
-		{
-			throw new NotImplementedException();
-		}
-
-		public long GetPublishedDataSize(DateTime publishTime, string[] regions, out int publishBlockSize)
-		{
-			throw new NotImplementedException();
-		}
-
-		public string ReadPublishedSignature(DateTime publishTime, PdbDataContext.TABLE_ID tableID, string regionGUID)
-		{
-			throw new NotImplementedException();
-		}
-
-		public byte[] ReadPublishedData(DateTime publishTime, PdbDataContext.TABLE_ID tableID, string regionGUID, long offset, int count)
-		{
-			throw new NotImplementedException();
-		}
-
-		public Guid GetLatestRegionPackageID(DateTime signedBy, string regionGUID)
-		{
-			throw new NotImplementedException();
-		}
-
+		/// <summary>
+		/// Makes this new database part of the master's data set.
+		/// </summary>
 		public void ConfigurePublishedDatabase(Guid dataSetID, SyncConnectionSpec masterConnection, string publicKey,
 			string[] publishedRegions, string[] activeRegions, string parentKey, string subject, string label,
 			string comment, string scriptDB, PdbSettings.PDB_DB_TYPE eType)
 		{
-			throw new NotImplementedException();
+			DataSetID = dataSetID;
+			PublicKey = publicKey;
+			PublishedRegions = publishedRegions.ToList();
+			ActiveRegions = activeRegions.ToList();
+			SetSetting("Master Connection", masterConnection.ToString());
+			SetSetting("Parent Key", parentKey);
+			SetSetting("Subject", subject);
+			SetSetting("Label", label);
+			SetSetting("Comment", comment);
+			SetSetting("Script DB", scriptDB);
+			SetSetting("Database Type", eType.ToString());
 		}
 
-		public void EnableTableConstraints(bool bEnable)
+		private IEnumerable<TableData> PublishedTables(DateTime publishTime)
 		{
-			throw new NotImplementedException();
+			return Tables.Where(t => t.Published == publishTime);
+		}
+
+		public string[] GetPublishedRegionList(DateTime publishTime)
+		{
+			return PublishedTables(publishTime).Select(t => t.Region).Distinct().ToArray();
+		}
+
+		public Region[] GetAllowedRetrievalRegions()
+		{
+			return GetAvailableRegions();
+		}
+
+		public long GetPublishedDataSize(DateTime publishTime, string[] regions, out int publishBlockSize)
+		{
+			publishBlockSize = PublishBlockSize;
+			return PublishedTables(publishTime).Where(t => (t.Region == CROSS_REGION) || regions.Contains(t.Region)).Sum(t => t.Bytes.LongLength);
+		}
+
+		/// <summary>
+		/// The signature names the data: table, region and publish time.
+		/// </summary>
+		public string ReadPublishedSignature(DateTime publishTime, PdbDataContext.TABLE_ID tableID, string regionGUID)
+		{
+			TableData table = PublishedTables(publishTime).FirstOrDefault(t => (t.Table == tableID) && (t.Region == regionGUID));
+			return table == null ? null : string.Join(" ", table.Table, table.Region, table.Published.ToString("o"));
+		}
+
+		public byte[] ReadPublishedData(DateTime publishTime, PdbDataContext.TABLE_ID tableID, string regionGUID, long offset, int count)
+		{
+			return Slice(PublishedTables(publishTime).First(t => (t.Table == tableID) && (t.Region == regionGUID)).Bytes, offset, count);
+		}
+
+		public Guid GetLatestRegionPackageID(DateTime signedBy, string regionGUID)
+		{
+			return MasterPackages.Where(p => (p.Region == regionGUID) && (p.SignatureTime <= signedBy)).OrderBy(p => p.ApplyOrder).Select(p => p.ID).LastOrDefault();
 		}
 
 		public void ImportTableData(PdbDataContext.TABLE_ID tableID, string dataFilePath, string signature,
 			Action<int> reportProgress, CancellationToken cancelToken)
 		{
-			throw new NotImplementedException();
+			cancelToken.ThrowIfCancellationRequested();
+			string[] parts = signature.Split(' ');
+			byte[] data = File.ReadAllBytes(dataFilePath);
+			Tables.RemoveAll(t => (t.Table == tableID) && (t.Region == parts[1]));
+			Tables.Add(new TableData() { Table = tableID, Region = parts[1], Published = ParseTime(parts[2]), Data = Encoding.UTF8.GetString(data) });
+			reportProgress(data.Length);
+		}
+
+		public void EnableTableConstraints(bool bEnable)
+		{
+			ConstraintsEnabled = bEnable;
 		}
 
 		public void ActivateNewDatabase()
 		{
-			throw new NotImplementedException();
+			Activated = true;
 		}
 
 		#endregion
