@@ -251,17 +251,18 @@ namespace PdbSyncAPI
 				DatabaseInfo remoteDbInfo = null;
 				bool bRemoteUnpackaged = false;
 				// The remote and local queries run concurrently. Each task writes only its own
-				// variables, which are read after both are awaited.
+				// variables, which are read after both are awaited. Both count on getInfoProgress,
+				// so that counter is incremented under a lock.
 				Task taskRemote = Task.Run(async () =>
 				{
 					availableRegions = syncRemote.GetAvailableRegions().Select(r => r.GUID).ToArray();
 
 					remoteDbInfo = await syncRemote.GetSyncDatabaseInfoAsync();
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 
 					versionRequirements = syncRemote.GetVersionRequirements();
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 
 					// Package remote changes if needed (from other users)
@@ -270,7 +271,7 @@ namespace PdbSyncAPI
 					// reported without a task ID, bRemoteUnpackaged remains true and produces the
 					// warning after validation.
 					bRemoteUnpackaged = syncRemote.CheckForRemoteChanges(ref remoteTaskID);
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 					if(bRemoteUnpackaged && (remoteTaskID >= 0))
 					{
@@ -290,16 +291,16 @@ namespace PdbSyncAPI
 					// The local connection must also implement IPdbSyncRemotable; otherwise these
 					// casts throw.
 					publishedRegions = ((IPdbSyncRemotable)syncLocal).GetOriginalPublishedRegions();
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 					activeRegions = ((IPdbSyncRemotable)syncLocal).GetActiveRegions();
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 					localDbInfo = await ((IPdbSyncRemotable)syncLocal).GetSyncDatabaseInfoAsync();
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 					bAnyUnpackagedChanges = syncLocal.AnyUnpackagedChanges();
-					getInfoProgress.CompletedOperations++;
+					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 				});
 
