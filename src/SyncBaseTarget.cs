@@ -128,16 +128,16 @@ namespace PdbSyncAPI {
                                        select cp.ID).ToArray();
                 }
                 else {
-                    Guid[] s = (from cp in candidatePackages
-                                where infoSet.ActivePackages.Any(ap => cp.ID == ap.ID && cp.Length == ap.Length)
-                                select cp.ID).ToArray();
+                    Guid[] activeIDs = (from cp in candidatePackages
+                                        where infoSet.ActivePackages.Any(ap => cp.ID == ap.ID && cp.Length == ap.Length)
+                                        select cp.ID).ToArray();
                     if (e.IgnoreList == null) {
-                        e.IgnoreList = s;
+                        e.IgnoreList = activeIDs;
                     }
                     else {
                         // Union drops duplicates, so an ID matching both sets appears once: {A, B}
                         // with {B, C} gives {A, B, C}.
-                        e.IgnoreList = e.IgnoreList.Union(s).ToArray();
+                        e.IgnoreList = e.IgnoreList.Union(activeIDs).ToArray();
                     }
                 }
             }

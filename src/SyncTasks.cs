@@ -132,8 +132,8 @@ namespace PdbSyncAPI
 		{
 			taskProgress.TotalOperations = 1;
 			progressManager.Marshaller.Report(taskProgress);
-			long nBytesSent = await Task.Run(() => syncLocal.PackageLocalChanges());
-			await SyncOperations._CompleteTaskAsync(syncLocal, nBytesSent, progressManager, taskProgress, 0);
+			long packageTaskID = await Task.Run(() => syncLocal.PackageLocalChanges());
+			await SyncOperations._CompleteTaskAsync(syncLocal, packageTaskID, progressManager, taskProgress, 0);
 		}
 
         /// <summary>
@@ -586,14 +586,14 @@ namespace PdbSyncAPI
 				});
 
 				Guid publishID = Guid.Empty;
-				Guid publisherID2 = Guid.Empty;
+				Guid publisherID = Guid.Empty;
 				string publicKey = null, parentKey = null, subject = null, label = null, comment = null, scriptDB = null;
 
 				// Get the lis of regions that will be delivered by this publication.
 				string[] publishedRegions = null;
 				await Task.Run(() =>
 				{
-					syncMaster.GetDatabaseInfo2(out publishID, out publisherID2, out publicKey, out parentKey,
+					syncMaster.GetDatabaseInfo2(out publishID, out publisherID, out publicKey, out parentKey,
 						out subject, out label, out comment, out scriptDB);
 
 					// Get the list of regions that are now available so they will be propagated to the user's database
@@ -610,7 +610,7 @@ namespace PdbSyncAPI
 					{
 						case PdbSettings.PDB_DB_TYPE.PUBLISHED_FIELD:
 						case PdbSettings.PDB_DB_TYPE.PUBLISHED_DESK:
-							syncLocal.ConfigurePublishedDatabase(publisherID2, masterConnection, publicKey, publishedRegions, selectedRegions,
+							syncLocal.ConfigurePublishedDatabase(publisherID, masterConnection, publicKey, publishedRegions, selectedRegions,
 								parentKey, subject, label, comment, scriptDB, eType);
 							break;
 						// Only published field or desk types are accepted; any other type fails
@@ -693,7 +693,7 @@ namespace PdbSyncAPI
 						// The same ImportFileInfo is reused while RetrieveImportFile returns a
 						// null Signature. A new one is created only after an object has been
 						// queued, so queued items are never changed afterwards.
-						ImportFileInfo retrieveBackInfo = null;
+						ImportFileInfo retrieveFileInfo = null;
 						try
 						{
 							foreach(PdbDataContext.TABLE_ID tableID in schema.TableSyncOrder)
@@ -706,34 +706,34 @@ namespace PdbSyncAPI
 									// retrievals and an unfiltered one makes 1.
 									foreach(string regionGUID in selectedRegions)
 									{
-										if(retrieveBackInfo == null)
-											retrieveBackInfo = new ImportFileInfo();
+										if(retrieveFileInfo == null)
+											retrieveFileInfo = new ImportFileInfo();
 
-										retrieveBackInfo.TableID = tableID;
-										retrieveBackInfo.RegionGUID = regionGUID;
-										retrieveBackInfo.DataFilePath = SyncOperations.RetrieveImportFile(syncMaster,
-											publishInfo.PublishTime, publishBlockSize, schema, tableID, regionGUID, out retrieveBackInfo.Signature,
+										retrieveFileInfo.TableID = tableID;
+										retrieveFileInfo.RegionGUID = regionGUID;
+										retrieveFileInfo.DataFilePath = SyncOperations.RetrieveImportFile(syncMaster,
+											publishInfo.PublishTime, publishBlockSize, schema, tableID, regionGUID, out retrieveFileInfo.Signature,
 											reportRetrieveProgress, progressManager, retrieveDataProgress);
-										if(retrieveBackInfo.Signature != null)
+										if(retrieveFileInfo.Signature != null)
 										{
-											enqueueFile(retrieveBackInfo);
-											retrieveBackInfo = null;
+											enqueueFile(retrieveFileInfo);
+											retrieveFileInfo = null;
 										}
 									}
 								}
 
-								if(retrieveBackInfo == null)
-									retrieveBackInfo = new ImportFileInfo();
+								if(retrieveFileInfo == null)
+									retrieveFileInfo = new ImportFileInfo();
 
-								retrieveBackInfo.TableID = tableID;
-								retrieveBackInfo.RegionGUID = "REGION_CRS_____";
-								retrieveBackInfo.DataFilePath = SyncOperations.RetrieveImportFile(syncMaster,
-									publishInfo.PublishTime, publishBlockSize, schema, tableID, "REGION_CRS_____", out retrieveBackInfo.Signature,
+								retrieveFileInfo.TableID = tableID;
+								retrieveFileInfo.RegionGUID = "REGION_CRS_____";
+								retrieveFileInfo.DataFilePath = SyncOperations.RetrieveImportFile(syncMaster,
+									publishInfo.PublishTime, publishBlockSize, schema, tableID, "REGION_CRS_____", out retrieveFileInfo.Signature,
 									reportRetrieveProgress, progressManager, retrieveDataProgress);
-								if(retrieveBackInfo.Signature != null)
+								if(retrieveFileInfo.Signature != null)
 								{
-									enqueueFile(retrieveBackInfo);
-									retrieveBackInfo = null;
+									enqueueFile(retrieveFileInfo);
+									retrieveFileInfo = null;
 								}
 							}
 
