@@ -89,7 +89,7 @@ namespace PdbSyncAPI
 					{
 						statusForm.Text = "Package Local Changes";
 						statusForm.Show(parent);
-						statusForm.ProgressMarshaller.Report(new OperationProgress("Initiating connections...", default(int?)));
+						statusForm.ProgressMarshaller.Report(new OperationProgress("Initiating connections...", null));
 
 						// Get the remote and local connections
 						using(IPdbSync syncLocal = await LoginManager.GetLocalSyncConnectionAsync(parent, localConnection))
@@ -155,7 +155,7 @@ namespace PdbSyncAPI
 
 						try
 						{
-							statusForm.ProgressMarshaller.Report(new OperationProgress("Initiating connections...", default(int?)));
+							statusForm.ProgressMarshaller.Report(new OperationProgress("Initiating connections...", null));
 							// The lookup runs without a prompt window, so a missing setting is an
 							// error here.
 							if(remoteConnection == null)
@@ -491,10 +491,9 @@ namespace PdbSyncAPI
 						{
 							SyncMasterPackageSource src = new SyncMasterPackageSource(syncLocal, syncRegions, progressManager, masterPackageTaskProgress);
 							SyncRemoteDatabaseMasterPackageTarget dst = new SyncRemoteDatabaseMasterPackageTarget(syncRemoteAsLocal, progressManager, masterPackageTaskProgress);
-							long bytesMasterPushed = bytesPushed;
 							// Master transfers use a session limit of 16777216 (2^24); active
 							// transfers pass 0 and no starting package.
-							bytesPushed = bytesMasterPushed + await SyncOperations.ProcessPackages(src, dst, latestCommonMasterPackageInfo.ID,
+							bytesPushed += await SyncOperations.ProcessPackages(src, dst, latestCommonMasterPackageInfo.ID,
 								MASTER_PACKAGE_SESSION_SIZE_LIMIT, progressManager, masterPackageTaskProgress);
 						}
 						catch(Exception ex)
@@ -510,8 +509,7 @@ namespace PdbSyncAPI
 						TaskProgress activeTaskProgress = taskProgress.CreateSubTask("Push local changes");
 						SyncActivePackageSource src = new SyncActivePackageSource(syncLocal, syncRegions, progressManager, activeTaskProgress);
 						SyncRemoteDatabaseActivePackageTarget dst = new SyncRemoteDatabaseActivePackageTarget(syncRemote, progressManager, activeTaskProgress);
-						long bytesActivePushed = bytesPushed;
-						bytesPushed = bytesActivePushed + await SyncOperations.ProcessPackages(src, dst, null, 0, progressManager, activeTaskProgress);
+						bytesPushed += await SyncOperations.ProcessPackages(src, dst, null, 0, progressManager, activeTaskProgress);
 
 						if(activeTaskProgress.TotalOperations > 1)
 							activeTaskProgress.AddMessage("Local changes sent successfully.");
@@ -524,8 +522,7 @@ namespace PdbSyncAPI
 						// passes the publication's EndingApplyOrder.
 						SyncMasterPackageSource src = new SyncMasterPackageSource(syncRemote, syncRegions, progressManager, pullMasterPackagesProgress, maxMasterApplyOrder);
 						SyncLocalDatabaseMasterPackageTarget dst = new SyncLocalDatabaseMasterPackageTarget(syncLocal, progressManager, pullMasterPackagesProgress);
-						long bytesPullMasterPulled = bytesPulled;
-						bytesPulled = bytesPullMasterPulled + await SyncOperations.ProcessPackages(src, dst, latestCommonMasterPackageInfo.ID,
+						bytesPulled += await SyncOperations.ProcessPackages(src, dst, latestCommonMasterPackageInfo.ID,
 							MASTER_PACKAGE_SESSION_SIZE_LIMIT, progressManager, pullMasterPackagesProgress);
 					}
 					// Active pulls read from syncRemoteAsLocal rather than syncRemote. When it is
@@ -536,8 +533,7 @@ namespace PdbSyncAPI
 						TaskProgress pullActiveTaskProgress = taskProgress.CreateSubTask("Pull updates from remote");
 						SyncActivePackageSource src = new SyncActivePackageSource(syncRemoteAsLocal, syncRegions, progressManager, pullActiveTaskProgress);
 						SyncLocalDatabaseActivePackageTarget dst = new SyncLocalDatabaseActivePackageTarget(syncLocal, progressManager, pullActiveTaskProgress);
-						long bytesPullActivePulled = bytesPulled;
-						bytesPulled = bytesPullActivePulled + await SyncOperations.ProcessPackages(src, dst, null, 0, progressManager, pullActiveTaskProgress);
+						bytesPulled += await SyncOperations.ProcessPackages(src, dst, null, 0, progressManager, pullActiveTaskProgress);
 					}
 				}
 				catch(Exception ex)
