@@ -288,15 +288,13 @@ namespace PdbSyncAPI
 				bool bAnyUnpackagedChanges = false;
 				Task taskLocal = Task.Run(async () =>
 				{
-					// The local connection must also implement IPdbSyncRemotable; otherwise these
-					// casts throw.
-					publishedRegions = ((IPdbSyncRemotable)syncLocal).GetOriginalPublishedRegions();
+					publishedRegions = syncLocal.GetOriginalPublishedRegions();
 					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
-					activeRegions = ((IPdbSyncRemotable)syncLocal).GetActiveRegions();
+					activeRegions = syncLocal.GetActiveRegions();
 					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
-					localDbInfo = await ((IPdbSyncRemotable)syncLocal).GetSyncDatabaseInfoAsync();
+					localDbInfo = await syncLocal.GetSyncDatabaseInfoAsync();
 					lock(getInfoProgress) { getInfoProgress.CompletedOperations++; }
 					progressManager.Marshaller.Report(getInfoProgress);
 					bAnyUnpackagedChanges = syncLocal.AnyUnpackagedChanges();
@@ -426,7 +424,7 @@ namespace PdbSyncAPI
 
 					// First remote operation establishes RTT.  Do this before sending the master package to avoid a long delay later
 					TaskProgress identifyPackagesProgress = preparationProgress.CreateSubTask("Identify packages to transfer", 3);
-					MasterPackageInfo latestLocalMasterPackageInfo = await ((IPdbSyncRemotable)syncLocal).GetLatestMasterPackage2Async();
+					MasterPackageInfo latestLocalMasterPackageInfo = await syncLocal.GetLatestMasterPackage2Async();
 					identifyPackagesProgress.CompletedOperations++;
 					progressManager.Marshaller.Report(identifyPackagesProgress);
 
@@ -442,7 +440,7 @@ namespace PdbSyncAPI
 					if(!bCommonMasterPackageFound)
 					{
 						bCommonMasterPackageFound =
-							(await Task.Run(() => ((IPdbSyncRemotable)syncLocal).ReadPackageSignature(latestCommonMasterPackageInfo.ID))) != null;
+							(await Task.Run(() => syncLocal.ReadPackageSignature(latestCommonMasterPackageInfo.ID))) != null;
 					}
 
 					// With no common package, both master-package steps below are skipped because
